@@ -1,0 +1,3 @@
+namespace DesktopDataLink.Core.Update;
+
+public sealed record UpdatePlan(string FeedUrl, string? Channel, bool AllowRollback);
