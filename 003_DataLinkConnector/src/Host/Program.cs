@@ -52,10 +52,12 @@ public class Program
 
         builder.Services.AddVelopackDistribution();
 
+#if WINDOWS
         if (OperatingSystem.IsWindows() && builder.Configuration.GetValue("DataLink:Tray:Enabled", true))
         {
             builder.Services.AddHostedService<TrayIconService>();
         }
+#endif
 
         var app = builder.Build();
         app.UseDataLink();

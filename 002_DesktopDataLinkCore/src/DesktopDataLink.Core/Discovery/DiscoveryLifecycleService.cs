@@ -58,12 +58,12 @@ public sealed class DiscoveryLifecycleService : IHostedLifecycleService
 
         var descriptor = new EndpointDescriptor(
             Port: port.Value,
-            ApiKey: _instance.ApiKey,
-            Id: _instance.InstanceId,
-            Pid: Environment.ProcessId,
-            Contract: "v1",
+            Key: _instance.ApiKey,
+            InstanceId: _instance.InstanceId,
+            ProcessId: Environment.ProcessId,
+            Protocol: "v1",
             Version: ConnectorVersion.Current,
-            StartedAtUtc: _instance.StartedUtc);
+            StartedUtc: _instance.StartedUtc);
 
         EndpointFileWriter.Write(_filePath, descriptor);
 

@@ -7,56 +7,6 @@ using Microsoft.Extensions.Logging;
 
 namespace DesktopDataLink.Host;
 
-/// One-shot markers for the first launch after an install or an applied update; the tray consumes each once to show a
-/// confirmation balloon.
-internal static class UpdateNotice
-{
-    private static readonly object Gate = new();
-
-    // The version the just-applied build moved to, reported once by the new build
-    private static string? _appliedVersion;
-    private static bool _installed;
-
-    public static void MarkInstalled()
-    {
-        lock (Gate)
-            _installed = true;
-    }
-
-    public static bool TryConsumeInstalled()
-    {
-        lock (Gate)
-        {
-            var installed = _installed;
-            _installed = false;
-            return installed;
-        }
-    }
-
-    /// Next-launch notice path (boot-check apply): the new build reports which version it moved to once.
-    public static void MarkApplied(string version)
-    {
-        lock (Gate)
-            _appliedVersion = version;
-    }
-
-    public static bool TryConsumeAppliedVersion(out string version)
-    {
-        lock (Gate)
-        {
-            if (_appliedVersion is null)
-            {
-                version = string.Empty;
-                return false;
-            }
-
-            version = _appliedVersion;
-            _appliedVersion = null;
-            return true;
-        }
-    }
-}
-
 /// Tray icon with connector commands and UI language selection.
 internal sealed partial class TrayApplicationContext : ApplicationContext
 {
@@ -263,6 +213,22 @@ internal sealed partial class TrayApplicationContext : ApplicationContext
         _signOutItem.Enabled = _login is not null && signedIn;
     }
 
+    private void SignIn()
+    {
+        if (_busy) return;
+
+        BeginBusy(_text.SigningIn);
+        _ = RunAuthAsync(_login!.LoginAsync, expectAuthenticated: true, _text.SignInOperation);
+    }
+
+    private void SignOut()
+    {
+        if (_busy) return;
+
+        BeginBusy(_text.SigningOut);
+        _ = RunAuthAsync(_login!.LogoutAsync, expectAuthenticated: false, _text.SignOutOperation);
+    }
+
     private async Task RunAuthAsync(Func<CancellationToken, Task<AuthStatus>> action, bool expectAuthenticated, string label)
     {
         try
@@ -315,12 +281,12 @@ internal sealed partial class TrayApplicationContext : ApplicationContext
     {
         switch (result.Outcome)
         {
-            case UpdateCheckOutcome.NoneAvailable:
+            case UpdateCheckOutcome.UpToDate:
                 FinishWithDialog(
                     string.Format(_text.LatestVersionFormat, FormatVersion(ConnectorVersion.Current)), MessageBoxIcon.Information);
                 break;
 
-            case UpdateCheckOutcome.Found:
+            case UpdateCheckOutcome.UpdateAvailable:
                 // A download only happens on this explicit prompt's "Yes"; "No" changes nothing.
                 PromptDownload(result.TargetVersion ?? _text.LatestVersionName);
                 break;
@@ -348,7 +314,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext
     private void HandleStartupCheckResult(UpdateCheckResult result)
     {
         // Only an available update interrupts the user, and never while another command is running
-        if (result.Outcome != UpdateCheckOutcome.Found || _busy) return;
+        if (result.Outcome != UpdateCheckOutcome.UpdateAvailable || _busy) return;
 
         BeginBusy(_text.UpdateAvailable);
         PromptDownload(result.TargetVersion ?? _text.LatestVersionName);
@@ -384,7 +350,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext
         {
             var percent = new Progress<int>(p => _progressForm?.SetPercent(p));
             var result = await Task.Run(() => _updates.StageFoundAsync(_lifetime.ApplicationStopping, percent));
-            if (result.Outcome != UpdateCheckOutcome.Staged)
+            if (result.Outcome != UpdateCheckOutcome.ReadyToApply)
             {
                 // The target disappeared meanwhile; nothing was applied, so there is nothing to restart into
                 CloseProgress();

@@ -1,0 +1,24 @@
+using System.Net;
+using System.Text;
+
+namespace DesktopDataLink.Tests;
+
+/// <summary>An <see cref="IHttpClientFactory"/> whose clients answer through the test's own handler.</summary>
+internal sealed class HandlerClientFactory(Func<HttpRequestMessage, Task<HttpResponseMessage>> answer) : IHttpClientFactory
+{
+    public List<HttpRequestMessage> Requests { get; } = [];
+
+    public HttpClient CreateClient(string name) => new(new Handler(this, answer), disposeHandler: false);
+
+    public static HttpResponseMessage Json(HttpStatusCode status, string json) =>
+        new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+
+    private sealed class Handler(HandlerClientFactory owner, Func<HttpRequestMessage, Task<HttpResponseMessage>> answer) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            lock (owner.Requests) owner.Requests.Add(request);
+            return answer(request);
+        }
+    }
+}
