@@ -1,0 +1,21 @@
+using System.Security.Cryptography;
+using System.Text;
+
+namespace DesktopDataLink.Core;
+
+/// <summary>
+/// This run of the connector: its identity and the key clients must present, both fresh at each start.
+/// </summary>
+public sealed class ConnectorInstance
+{
+    public string InstanceId { get; } = Guid.NewGuid().ToString("N");
+
+    public string ApiKey { get; } = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))
+        .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    public DateTimeOffset StartedUtc { get; } = DateTimeOffset.UtcNow;
+
+    /// <summary>Compares in constant time, so the key cannot be guessed a character at a time.</summary>
+    public bool MatchesKey(string candidate) =>
+        CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(candidate), Encoding.UTF8.GetBytes(ApiKey));
+}
