@@ -1,6 +1,9 @@
 using System.Net;
 using System.Text;
 
+// Several tests change process-wide state (PATH, XDG_DATA_HOME, the completion page text): run them one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DesktopDataLink.Tests;
 
 /// <summary>An <see cref="IHttpClientFactory"/> whose clients answer through the test's own handler.</summary>
