@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using Microsoft.AspNetCore.WebUtilities;
 
 namespace DesktopDataLink.Core;
 
@@ -10,8 +11,7 @@ public sealed class ConnectorInstance
 {
     public string InstanceId { get; } = Guid.NewGuid().ToString("N");
 
-    public string ApiKey { get; } = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))
-        .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    public string ApiKey { get; } = WebEncoders.Base64UrlEncode(RandomNumberGenerator.GetBytes(32));
 
     public DateTimeOffset StartedUtc { get; } = DateTimeOffset.UtcNow;
 
