@@ -55,6 +55,9 @@ public sealed class UpdateCoordinator
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
+            // A check that finished while this call waited decides what is staged.
+            found = _found;
+            if (found is null) return UpdateCheckResult.UpToDate;
             return await StageLockedAsync(found, cancellationToken, progress).ConfigureAwait(false);
         }
         finally
