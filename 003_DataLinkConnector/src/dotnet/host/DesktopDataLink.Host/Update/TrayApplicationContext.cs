@@ -362,7 +362,9 @@ internal sealed partial class TrayApplicationContext : ApplicationContext
             _progressForm?.SetInstalling(_text);
             await Task.Delay(TimeSpan.FromMilliseconds(300));
             _updates.ApplyStaged();
-            // Normally never returns — the install stops the process; on a no-op the dialog stays for manual closing
+            // Normally never returns — the install stops the process; on a no-op nothing was applied, so the tray is freed
+            CloseProgress();
+            FinishWithDialog(_text.UpdateNoLongerAvailable, MessageBoxIcon.Information);
         }
         catch (Exception ex)
         {
