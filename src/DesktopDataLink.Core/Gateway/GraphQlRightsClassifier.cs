@@ -243,7 +243,7 @@ public static class GraphQlRightsClassifier
             throw Forbidden("asyncQuery is nested too deeply.");
         }
 
-        if (scope.Resolve(Argument(field, "query"), out var queryText) is not (JsonValue textValue) ||
+        if (scope.Resolve(Argument(field, "query"), out _) is not JsonValue textValue ||
             !textValue.TryGetValue<string>(out var innerQuery))
         {
             throw Invalid("asyncQuery needs its 'query' argument as a string.");
@@ -369,25 +369,13 @@ public static class GraphQlRightsClassifier
                 case GraphQLVariable variable:
                     return ResolveVariable(variable.Name.StringValue, out found);
                 case GraphQLIntValue intValue:
-                {
-                    var span = intValue.Value;
-
-                    return long.TryParse(span.Span, NumberStyles.Integer, CultureInfo.InvariantCulture, out var asLong)
+                    return long.TryParse(intValue.Value.Span, NumberStyles.Integer, CultureInfo.InvariantCulture, out var asLong)
                         ? JsonValue.Create(asLong)
-                        : JsonValue.Create(double.Parse(span.Span, CultureInfo.InvariantCulture));
-                }
+                        : JsonValue.Create(double.Parse(intValue.Value.Span, CultureInfo.InvariantCulture));
                 case GraphQLFloatValue floatValue:
-                {
-                    var span = floatValue.Value;
-
-                    return JsonValue.Create(double.Parse(span.Span, CultureInfo.InvariantCulture));
-                }
+                    return JsonValue.Create(double.Parse(floatValue.Value.Span, CultureInfo.InvariantCulture));
                 case GraphQLStringValue stringValue:
-                {
-                    var span = stringValue.Value;
-
-                    return JsonValue.Create(span.ToString());
-                }
+                    return JsonValue.Create(stringValue.Value.ToString());
                 case GraphQLBooleanValue boolValue:
                     return JsonValue.Create(boolValue.BoolValue);
                 case GraphQLNullValue:
