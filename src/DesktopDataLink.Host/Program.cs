@@ -70,7 +70,7 @@ public class Program
             "Dortania Data Link {Version}{EnvironmentTag} (app id {AppId}) starting (instance {InstanceId}).",
             ConnectorVersion.Current,
             environmentTag is null ? string.Empty : " " + environmentTag,
-            "Dortania.DataLink",
+            ConnectorConstants.UpdateAppId,
             instance.InstanceId);
 
         app.Run();

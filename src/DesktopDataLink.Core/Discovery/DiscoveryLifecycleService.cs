@@ -54,14 +54,14 @@ public sealed class DiscoveryLifecycleService : IHostedLifecycleService
         }
 
         var directory = _options.DiscoveryDirectory ?? ConnectorPaths.DefaultDataDirectory();
-        _filePath = Path.Combine(directory, "endpoint.json");
+        _filePath = Path.Combine(directory, ConnectorConstants.EndpointFileName);
 
         var descriptor = new EndpointDescriptor(
             Port: port.Value,
             Key: _instance.ApiKey,
             InstanceId: _instance.InstanceId,
             ProcessId: Environment.ProcessId,
-            Protocol: "v1",
+            Protocol: ConnectorConstants.ApiVersion,
             Version: ConnectorVersion.Current,
             StartedUtc: _instance.StartedUtc);
 

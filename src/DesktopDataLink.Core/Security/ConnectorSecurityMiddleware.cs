@@ -32,7 +32,7 @@ public sealed class ConnectorSecurityMiddleware
             return;
         }
 
-        if (!request.Headers.TryGetValue("X-DataLink-Key", out var key) ||
+        if (!request.Headers.TryGetValue(ConnectorConstants.ApiKeyHeaderName, out var key) ||
             !_instance.MatchesKey(key.ToString()))
         {
             await DenyAsync(context, StatusCodes.Status401Unauthorized, "unauthorized", "A valid connector key is required.");

@@ -17,7 +17,7 @@ public sealed class InstanceHeaderMiddleware
     {
         context.Response.OnStarting(() =>
         {
-            context.Response.Headers["X-DataLink-Instance"] = _instance.InstanceId;
+            context.Response.Headers[ConnectorConstants.InstanceHeaderName] = _instance.InstanceId;
             return Task.CompletedTask;
         });
 
