@@ -55,7 +55,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext
         _login = adapter as IInteractiveLoginProvider;
         _documentationUrl = documentationUrl;
         _environmentTag = environmentTag;
-        _productName = environmentTag is null ? "Dortania Data Link" : $"Dortania Data Link {environmentTag}";
+        _productName = environmentTag is null ? UiText.ProductName : $"{UiText.ProductName} {environmentTag}";
         _settingsStore = UiSettingsStore.Default;
         _text = UiText.For(_settingsStore.LoadLanguage()).WithEnvironment(environmentTag);
         _sync = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
@@ -156,7 +156,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext
     /// Update visible menu text, including any open progress dialog.
     private void ApplyText(bool refreshStatus = true)
     {
-        _statusItem.Text = string.Format(_text.ProductStatus, "business-nxt");
+        _statusItem.Text = string.Format(_text.ProductStatus, ConnectorConstants.ProviderId);
         _signInItem.Text = _text.SignInMenu;
         _signOutItem.Text = _text.SignOutMenu;
         _openLogsItem.Text = _text.OpenLogsFolder;
@@ -427,7 +427,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext
 
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_documentationUrl!)
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_documentationUrl)
             {
                 UseShellExecute = true
             });
