@@ -58,7 +58,7 @@ public sealed class BusinessNxtGateway : INxtGateway, IInteractiveLoginProvider
                 continue;
             }
 
-            companies.Add(new CompanyRef(VismaNetCompanyId: id, Name: string.IsNullOrWhiteSpace(name) ? id : name!, VismaNetCustomerId: customerId));
+            companies.Add(new CompanyRef(VismaNetCompanyId: id, Name: string.IsNullOrWhiteSpace(name) ? id : name, VismaNetCustomerId: customerId));
         }
 
         _logger.LogInformation("Discovered {Count} Business NXT companies for the signed-in user.", companies.Count);

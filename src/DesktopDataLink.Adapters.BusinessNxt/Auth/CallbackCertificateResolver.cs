@@ -4,8 +4,8 @@ using DesktopDataLink.Abstractions;
 namespace DesktopDataLink.Adapters.BusinessNxt.Auth;
 
 /// <summary>
-/// Finds a usable server certificate for a loopback callback URI whose host is covered by
-/// DataLink:BusinessNxt:CallbackHost. Local Business NXT logins commonly redirect their bridge page
+/// Finds a usable server certificate for the host of an https loopback callback URI, as set in
+/// DataLink:BusinessNxt:RedirectUri. Local Business NXT logins commonly redirect their bridge page
 /// through https://&lt;machine-name&gt;:&lt;port&gt;, so the assembly must run a TLS listener on that name.
 /// </summary>
 internal static class CallbackCertificateResolver

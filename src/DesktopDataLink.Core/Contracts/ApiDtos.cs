@@ -5,7 +5,6 @@ namespace DesktopDataLink.Core.Contracts;
 /// </summary>
 public sealed record CompanyListResponse(IReadOnlyList<CompanyEntry> Available);
 
-/// <remarks>Positional record; the compiler synthesises the constructor, properties, and value equality.</remarks>
 public sealed record CompanyEntry(
     string Id,
     string Name,
@@ -25,10 +24,8 @@ public sealed record StatusResponse(
     ProviderStatus Provider,
     DateTimeOffset StartedUtc);
 
-/// <remarks>Positional record; the compiler synthesises the constructor, properties, and value equality.</remarks>
 public sealed record ProviderStatus(
     string Id,
     bool Authenticated);
 
-/// <remarks>Positional record; the compiler synthesises the constructor, properties, and value equality.</remarks>
 public sealed record AuthResponse(bool Authenticated);

@@ -5,7 +5,6 @@ namespace DesktopDataLink.Core.Discovery;
 /// a localhost port and the key clients must present in the API-key
 /// header. Written to a well-known JSON file.
 /// </summary>
-/// <remarks>Positional record; the compiler synthesises the constructor, properties, and value equality.</remarks>
 public sealed record EndpointDescriptor(
     int Port,
     string Key,

@@ -1,11 +1,11 @@
 namespace DesktopDataLink.Core.Rights;
 
 /// <summary>
-/// Obtains the bearer token the NXT session authenticates with.
+/// Supplies the signed-in user's Data Link rights.
 /// </summary>
 public interface IRightsSource
 {
-    /// <summary>Obtain a token now.</summary>
+    /// <summary>The rights that apply now.</summary>
     Task<RightsSnapshot> GetAsync(CancellationToken cancellationToken = default);
 
     /// <summary>Discard any cached state so the next <see cref="GetAsync"/> re-resolves from scratch.</summary>

@@ -1,7 +1,7 @@
 namespace DesktopDataLink.Core.Rights;
 
 /// <summary>
-/// Which profile produced a token.
+/// Where the Data Link rights come from.
 /// </summary>
 public enum RightsSourceKind
 {

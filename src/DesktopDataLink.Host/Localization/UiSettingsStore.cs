@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace DesktopDataLink.Host.Localization;
 
-/// <summary>Persists language in ui-settings.json next to connector.db (same data directory).</summary>
+/// <summary>Persists language in ui-settings.json in the connector's data directory.</summary>
 internal sealed class UiSettingsStore
 {
     internal const string SettingsFileName = "ui-settings.json";
